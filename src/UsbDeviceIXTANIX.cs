@@ -143,14 +143,14 @@ namespace IXTANIX.Communication.WinUsb
                     // are trusted.
                     if (buf[0] == 53)
                     {
-                        DeviceID.IDEquipo = (byte)buf[1];
-                        DeviceID.VersionDatos = (byte)buf[2];
-                        DeviceID.VersionBase = (byte)buf[3];
-                        DeviceID.VersionLCD = (byte)buf[4];
+                        DeviceID.IDEquipo = buf[1];
+                        DeviceID.VersionDatos = buf[2];
+                        DeviceID.VersionBase = buf[3];
+                        DeviceID.VersionLCD = buf[4];
                         // Serial number is little-endian across bytes 5 and 6; buf[5]=0x34 and
                         // buf[6]=0x12 give 0x1234.
                         DeviceID.NumeroSerie = (UInt16)((buf[6] << 8) | buf[5]);
-                        DeviceID.AcabadoEquipo = (byte)buf[7];
+                        DeviceID.AcabadoEquipo = buf[7];
                     }
                     else
                     {
@@ -186,11 +186,11 @@ namespace IXTANIX.Communication.WinUsb
                 buf[0] = packet_id;
 
                 // Escribir en el USB (buffer operativo de 64 bytes) 
-                mPipe.Write(buf, 0,(int) MAX_BUFFER_SIZE);
+                mPipe.Write(buf, 0, MAX_BUFFER_SIZE);
 
 
                 // Leer del USB
-                mPipe.Read(buf, 0, (int)MAX_BUFFER_SIZE);
+                mPipe.Read(buf, 0, MAX_BUFFER_SIZE);
 
                 // Comprobar chksum de lo leido en el buffer
                 if (!CheckCHKSUM(buf))
@@ -223,7 +223,7 @@ namespace IXTANIX.Communication.WinUsb
                 AddCHKSUM(buffer);
 
                 // Escribir en el USB (buffer operativo de 64 bytes) 
-                mPipe.Write(buffer, 0, (int)MAX_BUFFER_SIZE);
+                mPipe.Write(buffer, 0, MAX_BUFFER_SIZE);
             }
             catch (Exception e)
             {
