@@ -114,7 +114,7 @@ namespace IXTANIX.Communication.WinUsb
                 checksum = (byte)(checksum + buffer[i]); // sumando parte de arriba con abajo
             }
 
-            buffer[63] = checksum;
+            buffer[MAX_BUFFER_SIZE - 1] = checksum;
         }
 
         private bool CheckCHKSUM(byte[] buffer)
