@@ -9,7 +9,6 @@ namespace IXTANIX.Communication.WinUsb
         public const byte MAX_BUFFER_SIZE = 64;
 
         public class NoUsbDeviceException : Exception
-
         {
             public NoUsbDeviceException() : base() { }
         }
